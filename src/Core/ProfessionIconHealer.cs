@@ -59,7 +59,7 @@ internal static class ProfessionIconHealer
         }
 
         float now = Time.realtimeSinceStartup;
-        if (!float.IsNegativeInfinity(_nextScan) && now - _nextScan < ScanCooldown) return;
+        if (!float.IsNegativeInfinity(_nextScan) && now < _nextScan) return;
         _nextScan = now + ScanCooldown;
 
         MFindSprites.Invoke(null, null); // agressivo mesmo: aposta de sprite carregada tarde
@@ -118,5 +118,23 @@ internal static class ProfessionIconHealer
             }
         }
         return null;
+    }
+}
+
+/// <summary>Hands each profession panel that the layout registers ("Profession.X") to the healer.</summary>
+[HarmonyPatch]
+internal class ProfessionIconCapturePatch
+{
+    private static MethodBase TargetMethod()
+        => AccessTools.Method(EclipseTypes.LayoutService, "RegisterElement");
+
+    private static void Postfix(string layoutKey, RectTransform rect)
+    {
+        try
+        {
+            if (layoutKey != null && layoutKey.StartsWith("Profession.", StringComparison.Ordinal))
+                ProfessionIconHealer.Capture(layoutKey, rect);
+        }
+        catch (Exception ex) { EclipseFixesPlugin.Logger?.LogWarning($"[DiagHeal] capture: {ex.Message}"); }
     }
 }

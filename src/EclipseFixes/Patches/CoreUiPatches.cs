@@ -51,6 +51,8 @@ namespace EclipseFixes
         {
             try { FourthStat.Apply(__args); }
             catch (Exception ex) { FourthStat.NoteError(ex); }
+            try { ProfessionIconHealer.Tick(); }
+            catch { }
             try { StatLineDiag.MaybeDump(__args); }
             catch { }
         }
