@@ -35,6 +35,11 @@ Print("Weapon expertise", canvas.Find("StatBonusesTab"));
 Click(canvas, "StatBonusesTab", "ModeTabs", "BloodLegacies");
 Click(canvas, "StatBonusesTab", "Header", "EF_PrestigeButton");
 Print("Blood legacies", canvas.Find("StatBonusesTab"));
+Console.WriteLine("== Server: the stat bonus response arrives; player: back to weapon expertise (the upstream panel)");
+DataService._weaponStatBonusData = new DataService.WeaponStatBonusData { WeaponType = "Sword", Level = 51, Progress = 0.05f, SelectedStats = { "MaxHealth", "PhysicalPower" } };
+DataService._statBonusDataReady = true;
+Click(canvas, "StatBonusesTab", "ModeTabs", "WeaponExpertise");
+Print("Weapon expertise header", canvas.Find("StatBonusesTab").Find("Header"));
 
 Console.WriteLine("== Server: a two-part prestige leaderboard; player: the prestige tab and its Experience button");
 DataService.ParsePrestigeLeaderboardData("true,true|Experience,Alice,40,Bob,25|SwordExpertise,Carol,12|!1/2");
@@ -52,7 +57,8 @@ CharacterMenuService.BuildMenu(canvas);
 new Sprite { name = "Profession_Alchemy" };
 Time.Advance(5f);
 hud.Update();
-Print("HUD and menus", canvas);
+foreach (string part in new[] { "WeaponStats", "BloodStats", "EnchantingPanel", "AlchemyPanel", "ProgressionTab", "CharacterMenu" })
+    Print(part, canvas.Find(part));
 
 static void Click(Transform root, params string[] path)
 {
@@ -74,6 +80,7 @@ static void Print(string title, Transform root, string path = "")
     if (root.GetComponent<Image>() is Image image) shown.Add("sprite=" + (image.sprite?.name ?? "none"));
     if (root.GetComponent<Outline>() is Outline outline) shown.Add($"outline={outline.effectDistance.x}{(outline.enabled ? "" : " off")}");
     if (root.GetComponent<RectMask2D>() != null) shown.Add("clipped");
+    if (root.GetComponent<LayoutElement>() is { ignoreLayout: true } && root is RectTransform rect) shown.Add($"pinned x-anchors={rect.anchorMin.x}-{rect.anchorMax.x}");
     if (root.GetComponent<SimpleStunButton>() is SimpleStunButton button && button.ForceHighlight) shown.Add("highlighted");
     if (shown.Count > 0) Console.WriteLine(path + ": " + string.Join(" ", shown));
     for (int i = 0; i < root.childCount; i++) Print(title, root.GetChild(i), path);
