@@ -1,3 +1,5 @@
+using System.IO;
+using BepInEx.Configuration;
 using Eclipse.Services;
 using Eclipse.Services.CharacterMenu.Tabs;
 using Eclipse.Services.HUD;
@@ -58,6 +60,21 @@ public class StatBonusesTests
         Time.Advance(31f);
         Host.Click(canvas, Weapon);
         Assert.Equal("Stunlock_Icon_IronSpear", icon.sprite.name);
+
+        ConfigEntry<bool> iconsOn = EclipseFixesPlugin.CfgIcons;
+        string cfg = Path.Combine(Path.GetTempPath(), "icons-off.cfg");
+        File.WriteAllText(cfg, "[Features]\nWeaponIcons = false\n");
+        EclipseFixesPlugin.CfgIcons = new ConfigFile(cfg).Bind("Features", "WeaponIcons", true, "off");
+        try
+        {
+            new Sprite { name = "Stunlock_Icon_IronAxe" };
+            Host.Player(weapon: "Axe");
+            Time.Advance(31f);
+            Host.Click(canvas, Weapon);
+            Assert.DoesNotContain("EclipseFixes_Axe", StatBonusesTab.WeaponTypeIconSpriteNames["Axe"]);
+            Assert.NotEqual("Stunlock_Icon_IronAxe", icon.sprite?.name);
+        }
+        finally { EclipseFixesPlugin.CfgIcons = iconsOn; }
     }
 
     [Fact]

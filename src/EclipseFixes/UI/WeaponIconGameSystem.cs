@@ -19,7 +19,7 @@ internal static class WeaponIconGameSprites
     {
         try
         {
-            if (_pending.Count == 0)
+            if (!EclipseFixesPlugin.CfgIcons.Value || _pending.Count == 0)
                 return;
             float now = Time.realtimeSinceStartup;
             if (!float.IsNegativeInfinity(_lastScanTime) && now - _lastScanTime < RescanCooldown)
