@@ -31,6 +31,11 @@ public class PrestigeTests
         Assert.Equal(new[] { "Alice", "Bob" }, _prestigeLeaderboards["Experience"].Select(e => e.Name));
         Assert.Equal("Dave", Assert.Single(_prestigeLeaderboards["RogueLegacy"]).Name);
         Assert.Equal(PrestigeTypeOrder.All, _prestigeLeaderboardOrder);
+
+        ParsePrestigeLeaderboardData("true,true|RogueLegacy,Dave,7|SwordExpertise,Carol,12,,3,Bob,9|!1/1");
+        Assert.Equal(new[] { "Carol", "Bob" }, _prestigeLeaderboards["SwordExpertise"].Select(e => e.Name));
+        Assert.Equal(new[] { "Experience", "Exo", "RogueLegacy", "SwordExpertise", "AxeExpertise" }, _prestigeLeaderboardOrder.Take(5));
+        Assert.Equal(PrestigeTypeOrder.All.Order(), _prestigeLeaderboardOrder.Order());
     }
 
     [Fact]

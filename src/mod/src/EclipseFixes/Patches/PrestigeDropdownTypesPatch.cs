@@ -71,7 +71,7 @@ namespace EclipseFixes
 
             foreach (string seg in tabSegments)
             {
-                string[] fields = seg.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+                string[] fields = seg.Split(',');
                 if (fields.Length < 3) continue;
                 string key = fields[0];
                 if (!Shadow.TryGetValue(key, out object list))
@@ -150,12 +150,12 @@ namespace EclipseFixes
             foreach (string tab in All)
             {
                 int found = -1;
-                for (int i = insert; i < order.Count; i++)
+                for (int i = 0; i < order.Count; i++)
                 {
                     if (string.Equals(order[i], tab, StringComparison.Ordinal)) { found = i; break; }
                 }
                 if (found < 0) { order.Insert(insert, tab); insert++; }
-                else insert = found + 1;
+                else insert = Math.Max(insert, found + 1);
             }
         }
     }
