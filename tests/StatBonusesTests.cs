@@ -162,6 +162,8 @@ public class StatBonusesTests
         Object.Destroy(Host.Get<SimpleStunButton>(canvas, Tab + "Rows/Row0"));
         Assert.Contains("fallback: added SimpleStunButton to Row0 and subscribed", Host.Click(canvas, Weapon));
         Assert.Contains("[chat] .wep cst Sword 1", Host.Click(canvas, Tab + "Rows/Row0"));
+        Host.Click(canvas, Blood);
+        Assert.Contains("[chat] .bl cst Rogue 1", Host.Click(canvas, Tab + "Rows/Row0"));
 
         log = Host.Capture(() => Host.Config(Host.SplitCaps));
         Host.Config();

@@ -62,9 +62,9 @@ internal static class RowClickDiag
     private static readonly PropertyInfo PRoot = RowT?.GetProperty("Root", BindingFlags.Public | BindingFlags.Instance);
     private static readonly PropertyInfo PStatIndex = RowT?.GetProperty("StatIndex", BindingFlags.Public | BindingFlags.Instance);
 
-    // Rows where our fallback click handler is already attached — avoid stacking handlers
-    // if UpdateRow runs again over the same row object.
-    private static readonly HashSet<object> _fallbackAttached = new HashSet<object>();
+    // Rows where our fallback click handler is already attached, with the fallback button's
+    // onClick — avoid stacking handlers if UpdateRow runs again over the same row object.
+    private static readonly Dictionary<object, UnityEvent> _fallbackAttached = new Dictionary<object, UnityEvent>();
 
     // Shared debounce ledger for all attached listeners, keyed by "<handler>:<stat>".
     private static readonly Dictionary<string, float> _lastAcceptedClick = new Dictionary<string, float>();
@@ -137,7 +137,13 @@ internal static class RowClickDiag
     private static void AttachFallback(object row, GameObject go, Action<int> onClicked)
     {
         if (go == null) { EclipseFixesPlugin.Logger?.LogInfo("[ClickDiag] fallback: row has no GameObject, cannot attach."); return; }
-        if (!_fallbackAttached.Add(go)) return; // already has our fallback from a previous UpdateRow pass
+        if (_fallbackAttached.TryGetValue(go, out var attached))
+        {
+            // Already has our fallback from a previous UpdateRow pass: resubscribe with this pass's handler.
+            if (attached != null) { attached.RemoveAllListeners(); AttachClickHandler(attached, row, go.name, onClicked); }
+            return;
+        }
+        _fallbackAttached[go] = null;
         try
         {
             var btnType = FindType("SimpleStunButton");
@@ -153,6 +159,7 @@ internal static class RowClickDiag
                 EclipseFixesPlugin.Logger?.LogInfo($"[ClickDiag] fallback: created {btnType.Name} but onClick unavailable ({onClickVal?.GetType().FullName ?? "null"})");
                 return;
             }
+            _fallbackAttached[go] = ue;
             AttachClickHandler(ue, row, go.name, onClicked);
             EclipseFixesPlugin.Logger?.LogInfo($"[ClickDiag] fallback: added {btnType.Name} to {go.name} and subscribed.");
         }
