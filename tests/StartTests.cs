@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using BepInEx.Configuration;
 using Eclipse.Services;
 using Eclipse.Services.CharacterMenu.Tabs;
 using Eclipse.Services.HUD;
@@ -39,6 +40,19 @@ public class StartTests
         };
         foreach (var (type, method) in targets)
             Assert.Contains(EclipseFixesPlugin.GUID, Harmony.GetPatchInfo(AccessTools.Method(type, method)).Owners);
+
+        ConfigEntry<bool> coreUiOn = EclipseFixesPlugin.CfgCoreUi;
+        string coreUiOff = Path.Combine(Path.GetTempPath(), "core-ui-off.cfg");
+        File.WriteAllText(coreUiOff, "[Features]\nCoreUiFixes = false\n");
+        EclipseFixesPlugin.CfgCoreUi = new ConfigFile(coreUiOff).Bind("Features", "CoreUiFixes", true, "off");
+        try
+        {
+            var shouldPatch = AccessTools.Method(typeof(EclipseFixesPlugin), "ShouldPatch");
+            Assert.False((bool)shouldPatch.Invoke(null, new object[] { typeof(HudFourthStatPatch) }));
+            foreach (Type patch in new[] { typeof(ModeTabGlowPatch), typeof(SubTabGlowPatch), typeof(PrestigeButtonPatch), typeof(PrestigeBoardButtonsPatch) })
+                Assert.True((bool)shouldPatch.Invoke(null, new object[] { patch }), patch.Name);
+        }
+        finally { EclipseFixesPlugin.CfgCoreUi = coreUiOn; }
     }
 
     [Fact]

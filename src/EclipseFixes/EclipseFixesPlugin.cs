@@ -68,6 +68,8 @@ namespace EclipseFixes
             if (n == "StatPanelKindWeaponPatch" || n == "StatPanelKindBloodPatch" || n == "StatSynergyMarker") return CfgMarker.Value;
             if (n == "FamiliarsTabCleanupPatch") return CfgFamiliars.Value;
             if (n == "WeaponIconGameSprites") return CfgIcons.Value;
+            if (n == "ModeTabGlowPatch" || n == "SubTabGlowPatch") return CfgTabGlow.Value;
+            if (n == "PrestigeButtonPatch" || n == "PrestigeBoardButtonsPatch") return CfgQuickPrestige.Value;
             return CfgCoreUi.Value; // synthesis, max-2 lift, 4th stat, caps repair, unlocks enhancer
         }
 
