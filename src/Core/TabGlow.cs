@@ -127,16 +127,16 @@ internal class SubTabGlowPatch
 
             // Drive from the native state: the list of SubTabButton and the active index
             // (Stats=0, Legacy0..6=1..7, ExpertiseWeapons=8 — the plain-int state).
-            FieldInfo fList = __instance.GetType().GetField("_subTabButtons", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
-            FieldInfo fActive = __instance.GetType().GetField("_activeSubTab", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
+            FieldInfo fList = __instance.GetType().GetField("_subTabButtons", TabGlow.Flags);
+            FieldInfo fActive = __instance.GetType().GetField("_activeSubTab", TabGlow.Flags);
             if (fList == null || fActive == null) return;
             object list = fList.GetValue(__instance);
             if (list == null) return;
             int activeIdx = Convert.ToInt32(fActive.GetValue(__instance));
 
             Type listType = list.GetType();
-            PropertyInfo pCount = listType.GetProperty("Count", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
-            PropertyInfo pItem = listType.GetProperty("Item", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
+            PropertyInfo pCount = listType.GetProperty("Count", TabGlow.Flags);
+            PropertyInfo pItem = listType.GetProperty("Item", TabGlow.Flags);
             if (pCount == null || pItem == null) return;
             int n = (int)pCount.GetValue(list);
             for (int i = 0; i < n; i++)

@@ -155,7 +155,7 @@ internal class StatPanelKindWeaponPatch
 {
     private static System.Reflection.MethodBase? TargetMethod()
         => AccessTools.Method(EclipseTypes.Tab, "UpdateWeaponExpertisePanel");
-    private static void Prefix() => StatSynergyMarker.PanelKind = 0;
+    private static void Prefix() => StatSynergyMarker.PanelKind = StatSynergyMarker.WeaponPanel;
 }
 
 
@@ -166,5 +166,5 @@ internal class StatPanelKindBloodPatch
 {
     private static System.Reflection.MethodBase? TargetMethod()
         => AccessTools.Method(EclipseTypes.Tab, "UpdateBloodLegaciesPanel");
-    private static void Prefix() => StatSynergyMarker.PanelKind = 1;
+    private static void Prefix() => StatSynergyMarker.PanelKind = StatSynergyMarker.BloodPanel;
 }
