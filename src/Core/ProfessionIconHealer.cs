@@ -78,9 +78,9 @@ internal static class ProfessionIconHealer
             _nextStatus = now + 15f;
             try
             {
-                IDictionary map2 = FProfIcons?.GetValue(null) as IDictionary;
+                IDictionary map = FProfIcons?.GetValue(null) as IDictionary;
                 object p = Pending.First(); // só o primeiro, pra não inundar
-                string key = map2 != null && map2.Contains(p) ? map2[p] as string : null;
+                string key = map != null && map.Contains(p) ? map[p] as string : null;
                 int rawCount = -1; try { rawCount = (FHudSprites?.GetValue(null) as IDictionary)?.Count ?? -1; } catch { }
                 EclipseFixesPlugin.Logger?.LogInfo($"[DiagHeal] status pend={Pending.Count} key='{key}' live={key != null && SpriteRepair.Get(key) != null} dict={rawCount}");
             }

@@ -7,7 +7,7 @@ using HarmonyLib;
 namespace EclipseFixes;
 
 /// <summary>
-/// Red 3px outline on the selected tab buttons. A single EFConfig toggle enables BOTH mode
+/// Red 3px outline on the selected tab buttons. A single config toggle (TabGlow) enables BOTH mode
 /// buttons (Climb/Expertise) and the sub-tab row (Stats/Legacy0-6/ExpertiseWeapons) — there is
 /// no separate button config. The outline is a COMPONENT (SwitchModeButton.Border and each
 /// sub-tab Button's Outline are Unity components). The SubTab highlight also sets

@@ -212,7 +212,7 @@ namespace EclipseFixes
                     return null;
                 }
 
-                // Inherit EmLayer's font
+                // Inherit the NameText's font
                 if (_pFont != null && nameText != null)
                 {
                     PropertyInfo pFont = nameText.GetType().GetProperty("font", BindingFlags.Public | BindingFlags.Instance | BindingFlags.NonPublic);

@@ -112,10 +112,10 @@ namespace EclipseFixes
                 string name = e.ToString();
                 string label = (string)MSplitPascal.Invoke(null, new object[] { name });
                 bool isSelected = bonus != null && bonus.Contains(name);
-                float hpValue = values != null && values.Contains(e) ? Convert.ToSingle(values[e]) : 0f;
+                float baseValue = values != null && values.Contains(e) ? Convert.ToSingle(values[e]) : 0f;
                 float syn = MClassSynergy != null && classType != null && synergies != null
                     ? Convert.ToSingle(MClassSynergy.Invoke(null, new object[] { e, classType, synergies })) : 1f;
-                float value = hpValue * (1f + multiplier * prestige) * syn * progressWidth;
+                float value = baseValue * (1f + multiplier * prestige) * syn * progressWidth;
                 var entry = Activator.CreateInstance(EntryT, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null,
                     new object[] { Convert.ToInt32(e), label, value, isSelected }, null);
                 entries.Add(entry);

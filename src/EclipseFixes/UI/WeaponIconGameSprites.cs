@@ -62,7 +62,7 @@ internal static class WeaponIconGameSprites
                 }
                 if (found == null || found.Count == 0)
                 {
-                    if (_satisfied.Add(weapon))
+                    if (_loggedNoCandidates.Add(weapon))
                         EclipseFixesPlugin.Logger?.LogInfo($"WeaponIconGameSprites: no game sprite candidates for {weapon}");
                     continue;
                 }
@@ -77,16 +77,16 @@ internal static class WeaponIconGameSprites
                 var alias = "EclipseFixes_" + weapon;
                 var changed = !sprites.TryGetValue(alias, out var existing) || !ReferenceEquals(existing, best);
                 sprites[alias] = best;
-                var created = chains.Contains(weapon) ? chains[weapon] as string[] : null;
-                if (created == null)
-                    created = new[] { SharedWeaponIcon };
-                var chain = new List<string>(created.Length + 2) { alias };
-                foreach (var key in created)
+                var oldChain = chains.Contains(weapon) ? chains[weapon] as string[] : null;
+                if (oldChain == null)
+                    oldChain = new[] { SharedWeaponIcon };
+                var chain = new List<string>(oldChain.Length + 2) { alias };
+                foreach (var key in oldChain)
                     if (!string.IsNullOrEmpty(key) && key != alias && !chain.Contains(key))
                         chain.Add(key);
                 chains[weapon] = chain.ToArray();
                 // Game-authored art is final; any other pick is checked again on a later scan.
-                if (best.name.StartsWith(ShippedPlaceholderPrefix, StringComparison.OrdinalIgnoreCase))
+                if (best.name.StartsWith(GameArtPrefix, StringComparison.OrdinalIgnoreCase))
                     _pending.Remove(weapon);
                 if (changed)
                 {
@@ -104,25 +104,25 @@ internal static class WeaponIconGameSprites
     // Lower = better: Stunlock_Icon game art first, then other art, then Poneti/FantasyIcon art.
     private static int ArtRank(string name)
     {
-        if (name.StartsWith("Stunlock_Icon", StringComparison.OrdinalIgnoreCase)) return 0;
+        if (name.StartsWith(GameArtPrefix, StringComparison.OrdinalIgnoreCase)) return 0;
         if (name.StartsWith("Poneti", StringComparison.OrdinalIgnoreCase)
             || name.StartsWith("FantasyIcon", StringComparison.OrdinalIgnoreCase)) return 2;
         return 1;
     }
 
     private static readonly Type? HudDataT = AccessTools.TypeByName("Eclipse.Services.HUD.Shared.HudData");
-    private static readonly string[] Plan0 =
+    private static readonly string[] AllWeapons =
     {
         "Sword", "Axe", "Mace", "Spear", "Crossbow", "GreatSword",
         "Slashers", "Pistols", "Reaper", "Longbow", "Whip", "TwinBlades",
         "Daggers", "Claws", "FishingPole", "Unarmed",
     };
-    private static readonly HashSet<string> _pending = new HashSet<string>(Plan0);
-    private static readonly HashSet<string> _satisfied = new HashSet<string>();
+    private static readonly HashSet<string> _pending = new HashSet<string>(AllWeapons);
+    private static readonly HashSet<string> _loggedNoCandidates = new HashSet<string>();
     private const float RescanCooldown = 30f;
     private static float _lastScanTime = float.NegativeInfinity;
     private const string SharedWeaponIcon = "Poneti_Icon_Sword_v2_48";
-    private const string ShippedPlaceholderPrefix = "Stunlock_Icon";
+    private const string GameArtPrefix = "Stunlock_Icon";
 
     // {chain key, [candidate-name token groups, in priority order]}.
     //

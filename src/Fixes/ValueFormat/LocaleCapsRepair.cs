@@ -38,32 +38,32 @@ internal static class LocaleCapsRepair
         var fixedList = new List<string>(list.Count);
         for (int i = 0; i < Scalars; i++) fixedList.Add(list[i]);
         int assembled = 0;
-        int i2 = Scalars;
-        while (i2 < list.Count && assembled < Caps)
+        int index = Scalars;
+        while (index < list.Count && assembled < Caps)
         {
-            string t = list[i2];
+            string t = list[index];
             if (t.Contains("."))
             {
                 fixedList.Add(t);           // already a proper decimal token
-                i2++; assembled++;
+                index++; assembled++;
                 continue;
             }
-            string next = i2 + 1 < list.Count ? list[i2 + 1] : null;
+            string next = index + 1 < list.Count ? list[index + 1] : null;
             if (IsDigits(t) && next != null && IsDigits(next) && next.Length == 2)
             {
                 fixedList.Add(t + "." + next); // comma locale split, e.g. "11" + "30"
-                i2 += 2; assembled++;
+                index += 2; assembled++;
             }
             else
             {
                 // Not decimal-shaped: a f0 count missed by the seal, or an unguarded
                 // comma-locale whole number ("1,7" → "1","7") indistinguishable here.
                 // Leave the message untouched rather than guess.
-                EclipseFixesPlugin.Logger?.LogWarning($"LocaleCapsRepair: ambiguous token '{t}' at index {i2} — leaving message as-is.");
+                EclipseFixesPlugin.Logger?.LogWarning($"LocaleCapsRepair: ambiguous token '{t}' at index {index} — leaving message as-is.");
                 return list;
             }
         }
-        while (i2 < list.Count) fixedList.Add(list[i2++]);
+        while (index < list.Count) fixedList.Add(list[index++]);
 
         if (!_logged)
         {
