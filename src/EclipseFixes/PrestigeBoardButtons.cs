@@ -55,8 +55,7 @@ internal static class PrestigeBoardButtons
 
         var btn = go.AddComponent<Button>();
         btn.transition = Selectable.Transition.None;
-        string captured = cmd;
-        btn.onClick.AddListener((System.Action)(() => Send(captured)));
+        btn.onClick.AddListener((System.Action)(() => Send(cmd)));
     }
 
     private static void Send(string cmd)

@@ -117,7 +117,6 @@ internal static class RowClickDiag
             try { statIdx = System.Convert.ToInt32(PStatIndex.GetValue(row)); } catch { }
             string handlerName = onClicked != null ? onClicked.Method.Name : "NULL";
             EclipseFixesPlugin.Logger?.LogInfo($"[ClickDiag] row click: stat={statIdx}, go={goName}, handler={handlerName}");
-            Action<int> fn = onClicked;
             string clickKey = handlerName + ":" + statIdx;
             float now = UnityEngine.Time.realtimeSinceStartup;
             if (_lastAcceptedClick.TryGetValue(clickKey, out var lastAt) && (now - lastAt) < ClickDebounceSeconds)
@@ -126,8 +125,8 @@ internal static class RowClickDiag
                 return;
             }
             _lastAcceptedClick[clickKey] = now;
-            if (fn == null) return;
-            try { fn.Invoke(statIdx); }
+            if (onClicked == null) return;
+            try { onClicked.Invoke(statIdx); }
             catch (Exception e) { EclipseFixesPlugin.Logger?.LogError("[ClickDiag] click handler threw: " + e); }
         });
     }

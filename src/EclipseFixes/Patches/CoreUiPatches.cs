@@ -88,8 +88,7 @@ namespace EclipseFixes
                 {
                     try
                     {
-                        var cev = ce(0, fs);
-                        sample = "'" + cev + "'";
+                        sample = "'" + ce(0, fs) + "'";
                     }
                     catch (Exception cex) { sample = "THROW:" + cex.GetType().Name + ":" + cex.Message; }
                 }

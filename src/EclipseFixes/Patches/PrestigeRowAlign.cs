@@ -45,8 +45,8 @@ namespace EclipseFixes
         // Mark our children ignoreLayout so a layout group on the row can't resize or move them.
         static void Freeze(Transform t)
         {
-            LayoutElement le = ((Component)t).GetComponent<LayoutElement>();
-            if (le == null) le = ((Component)t).gameObject.AddComponent<LayoutElement>();
+            LayoutElement le = t.GetComponent<LayoutElement>();
+            if (le == null) le = t.gameObject.AddComponent<LayoutElement>();
             le.ignoreLayout = true;
         }
 

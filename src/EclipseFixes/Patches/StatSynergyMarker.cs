@@ -171,7 +171,7 @@ namespace EclipseFixes
                 if (_pPointer == null) return null;
                 IntPtr raw = (IntPtr)_pPointer.GetValue(baseWrapper);
                 if (raw == IntPtr.Zero) return null;
-                return Activator.CreateInstance(_tmpTextSType, new object[] { (nint)raw });
+                return Activator.CreateInstance(_tmpTextSType, new object[] { raw });
             }
             catch (Exception e) { EclipseFixesPlugin.Logger?.LogWarning("StatSynergyMarker TypedTmp: " + e.Message); return null; }
         }
@@ -196,8 +196,7 @@ namespace EclipseFixes
                 rt.pivot = new Vector2(0.5f, 0.5f);
                 rt.sizeDelta = new Vector2(48f, 0f);
                 rt.SetAsLastSibling();
-                GameObject goIg = markerGo;
-                goIg.AddComponent<LayoutElement>().ignoreLayout = true;
+                markerGo.AddComponent<LayoutElement>().ignoreLayout = true;
 
                 Component markerComp = markerGo.AddComponent(_tmpIl2CppType);
                 if (markerComp == null)
