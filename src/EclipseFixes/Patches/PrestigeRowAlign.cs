@@ -8,7 +8,7 @@ using UnityEngine.UI;
 namespace EclipseFixes
 {
     /// <summary>
-    /// Final prestige row child-fill cleanup. Pins the three row labels to left /
+    /// Prestige leaderboard row cleanup. Pins the three row labels to left /
     /// middle / right positions with fixed widths. This only reads the finished row and positions it.
     /// </summary>
     [HarmonyPatch]

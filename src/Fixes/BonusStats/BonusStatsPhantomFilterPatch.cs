@@ -3,7 +3,7 @@ using HarmonyLib;
 
 namespace EclipseFixes;
 
-/// <summary>Post-isolation phantom filter for the legacy/expertise bonus slots.</summary>
+/// <summary>Phantom filter for the legacy/expertise bonus slots, after ParsePlayerData.</summary>
 [HarmonyPatch]
 internal class BonusStatsPhantomFilterPatch
 {
@@ -29,7 +29,7 @@ internal class BonusStatsPhantomFilterPatch
             {
                 string e = raw[i];
                 if (string.IsNullOrEmpty(e)) continue;
-                // D8 zero-pad: a phantom "0" or "None" entry, dropped.
+                // Zero-pad: a phantom "0" or "None" entry, dropped.
                 if (e == "0" || e.Equals("None", StringComparison.OrdinalIgnoreCase))
                 {
                     raw.RemoveAt(i);
